@@ -121,7 +121,7 @@ namespace FENLAFEN.Audio
 
             for (int i = 0; i < m_playbackBufferSize - 3; i += 4)
             {
-                if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE_WAVE)
+                if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE)
                 {
                     double t = (double)m_totalTime / (double)playbackSampleRate;
                     inSample = (short)(Math.Sin(2 * (double)Math.PI * (double)waveformFrequency * t) * lowLevel);
@@ -997,22 +997,43 @@ namespace FENLAFEN.Audio
 
         private void startIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = true;
+            m_intraPacketTimer.Start();
         }
         private void startInterPacketTimeout()
         {
+            interPacketTimeoutStarted = true;
+            m_interPacketTimer.Start();
         }
         private void startTransactionTimeout()
         {
+            interTransactionTimeoutStarted = true;
+            m_interTransactionTimer.Start();
         }
 
         private void cancelIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = false;
+            if (m_intraPacketTimer != null)
+            {
+                m_intraPacketTimer.Stop();
+            }
         }
         private void cancelInterPacketTimeout()
         {
+            interPacketTimeoutStarted = false;
+            if (m_interPacketTimer != null)
+            {
+                m_interPacketTimer.Stop();
+            }
         }
         private void cancelTransactionTimeout()
         {
+            interTransactionTimeoutStarted = false;
+            if (m_interTransactionTimer != null)
+            {
+                m_interTransactionTimer.Stop();
+            }
         }
 
         private void cancelTransmissionTimeouts()
@@ -1140,6 +1161,11 @@ namespace FENLAFEN.Audio
 
         public void clearBuffers()
         {
+            rxDataIndex = 0;
+            m_command = "";
+            m_commandBuffer = null;
+            m_commandBufferSize = 0;
+            m_commandIndex = 0;
         }
 
         public void sendCommandToDevice(String command)
