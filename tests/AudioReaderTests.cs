@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,13 +8,9 @@ using FENLAFEN.Audio;
 using MTDevice;
 using Xunit;
 
-// The stand-in reader reads CARD_SWIPE_FILE from the environment, which all tests share.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-public class AudioReaderTests : IDisposable
+public class AudioReaderTests : ReaderTest
 {
     readonly AudioReader m_reader = new AudioReader();
-    readonly BlockingCollection<string> m_events = new BlockingCollection<string>();
 
     public AudioReaderTests()
     {
@@ -24,43 +19,10 @@ public class AudioReaderTests : IDisposable
         m_reader.DeviceEventDataError += (sender, error) => m_events.Add(error.ToString());
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         m_reader.closeDevice();
-        Environment.SetEnvironmentVariable("CARD_SWIPE_FILE", null);
-    }
-
-    string nextEvent()
-    {
-        string name;
-        Assert.True(m_events.TryTake(out name, 5000), "no event");
-        return name;
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("COMMAND_OUTPUT_LOGIC=1")]
-    public void CommandComesBackFromTheReader(string configParams)
-    {
-        m_reader.setConfigurationParams(configParams);
-        Assert.True(m_reader.openDevice());
-        m_reader.sendCommandToDevice("C10206C20503840900");
-        Assert.Equal("start", nextEvent());
-        Assert.Equal("C10206C20503840900", nextEvent());
-    }
-
-    [Fact]
-    public void CardOfSeveralPacketsArrivesWhole()
-    {
-        string card = Path.Combine(AppContext.BaseDirectory, "card.txt");
-        byte[] expected = File.ReadAllLines(card).SelectMany(line =>
-            new[] { Convert.ToByte(line.Substring(0, 2), 16), (byte)(line.Length - 3) }.Concat(Encoding.ASCII.GetBytes(line.Substring(3)))).ToArray();
-        Assert.True(expected.Length > 100);
-        Environment.SetEnvironmentVariable("CARD_SWIPE_FILE", card);
-        m_reader.openDevice();
-        Assert.Equal("start", nextEvent());
-        Assert.Equal(Convert.ToHexString(expected), nextEvent());
-        Assert.False(m_events.TryTake(out _, 300));
+        base.Dispose();
     }
 
     // Plays the packet's audio into the reader as the sound card would, on the test's thread.
@@ -74,6 +36,29 @@ public class AudioReaderTests : IDisposable
     }
 
     [Theory]
+    [InlineData("")]
+    [InlineData("COMMAND_OUTPUT_LOGIC=1")]
+    public void CommandComesBackFromTheReader(string configParams)
+    {
+        m_reader.setConfigurationParams(configParams);
+        Assert.True(m_reader.openDevice());
+        m_reader.sendCommandToDevice("C10206C20503840900");
+        expectEvents("start", "C10206C20503840900");
+    }
+
+    [Fact]
+    public void CardOfSeveralPacketsArrivesWhole()
+    {
+        byte[] card = File.ReadAllLines(sampleCardFile).SelectMany(line =>
+            new[] { Convert.ToByte(line.Substring(0, 2), 16), (byte)(line.Length - 3) }.Concat(Encoding.ASCII.GetBytes(line.Substring(3)))).ToArray();
+        Assert.True(card.Length > 100);
+        swipeCardFile(sampleCardFile);
+        m_reader.openDevice();
+        expectEvents("start", Convert.ToHexString(card));
+        expectNoEvent();
+    }
+
+    [Theory]
     [InlineData(0, 0x03, MTCardDataError.MTCardDataChecksumError)]
     [InlineData(1, 0x00, MTCardDataError.MTCardDataPacketNumberSequenceError)]
     public void BadPacketRaisesDataError(int packetNumber, byte dataFlip, MTCardDataError error)
@@ -82,8 +67,7 @@ public class AudioReaderTests : IDisposable
         byte[] packet = AudioDevice.buildPacket(0x99, packetNumber, new byte[] { 0x12, 0x34 });
         packet[10] ^= dataFlip;
         receive(packet);
-        Assert.Equal("start", nextEvent());
-        Assert.Equal(error.ToString(), nextEvent());
+        expectEvents("start", error.ToString());
     }
 
     [Fact]
@@ -92,8 +76,7 @@ public class AudioReaderTests : IDisposable
         m_reader.setConfigurationParams("INTRA_PACKET_TIMEOUT_MS=100");
         m_reader.openDevice();
         receive(AudioDevice.buildPacket(0x99, 0, new byte[] { 0x12, 0x34 }).Take(12).ToArray());
-        Assert.Equal("start", nextEvent());
-        Assert.Equal(MTCardDataError.MTCardDataIntraPacketTimeoutError.ToString(), nextEvent());
+        expectEvents("start", MTCardDataError.MTCardDataIntraPacketTimeoutError.ToString());
     }
 }
 

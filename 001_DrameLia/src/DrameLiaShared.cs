@@ -51,9 +51,9 @@ namespace DrameLia
         #region Members
         public DrameLiaShared()
         {
-            // Starting at Closed lets the first open go through and makes a close before any open
+            // Starting at Disconnected lets the first open go through and makes a close before any open
             // do nothing.
-            m_connectionState = MTConnectionState.Closed;
+            m_connectionState = MTConnectionState.Disconnected;
 
             m_SCRA = new MTSCRA();
             // Handlers are attached once here and never removed, so events are forwarded for as
@@ -104,8 +104,8 @@ namespace DrameLia
 
         public void closeSCRADevice()
         {
-            // Only the Closed state skips the call; any other cached state sends closeDevice.
-            if (m_connectionState == MTConnectionState.Closed)
+            // Only the Disconnected state skips the call; any other cached state sends closeDevice.
+            if (m_connectionState == MTConnectionState.Disconnected)
                 return;
 
             m_SCRA.closeDevice();

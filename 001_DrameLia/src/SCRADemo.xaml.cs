@@ -64,22 +64,22 @@ namespace DrameLia
             {
                 switch (state)
                 {
-                    case MTConnectionState.MTConnectionState_Disconnected:
+                    case MTConnectionState.Disconnected:
                         ConnectButton.IsEnabled = true;
                         DisconnectButton.IsEnabled = false;
                         SendCommandButton.IsEnabled = false;
                         break;
-                    case MTConnectionState.MTConnectionState_Connecting:
+                    case MTConnectionState.Connecting:
                         ConnectButton.IsEnabled = false;
                         DisconnectButton.IsEnabled = true;
                         SendCommandButton.IsEnabled = false;
                         break;
-                    case MTConnectionState.MTConnectionState_Connected:
+                    case MTConnectionState.Connected:
                         ConnectButton.IsEnabled = false;
                         DisconnectButton.IsEnabled = true;
                         SendCommandButton.IsEnabled = true;
                         break;
-                    case MTConnectionState.MTConnectionState_Disconnecting:
+                    case MTConnectionState.Disconnecting:
                         ConnectButton.IsEnabled = false;
                         DisconnectButton.IsEnabled = true;
                         SendCommandButton.IsEnabled = false;
@@ -92,13 +92,13 @@ namespace DrameLia
         {
             switch (state)
             {
-                case MTCardDataState.MTCardDataState_error:
+                case MTCardDataState.DataError:
                     sendToDisplay(@"[Data Error]");
                     break;
-                case MTCardDataState.MTCardDataState_notready:
+                case MTCardDataState.DataNotReady:
                     sendToDisplay(@"[Data Not Ready]");
                     break;
-                case MTCardDataState.MTCardDataState_ready:
+                case MTCardDataState.DataReady:
                     sendToDisplay(@"[Data Ready]");
                     break;
             }
@@ -217,7 +217,7 @@ namespace DrameLia
 
         private MTConnectionType getConnectionType()
         {
-            MTConnectionType type = MTConnectionType.MTConnectionType_Audio;
+            MTConnectionType type = MTConnectionType.Headset;
             return type;
         }
         private void ConnectButton_Click(Object sender, RoutedEventArgs e)
@@ -236,7 +236,7 @@ namespace DrameLia
             });
 
             MTConnectionType type = getConnectionType();
-            if (type == MTConnectionType.MTConnectionType_Audio)
+            if (type == MTConnectionType.Headset)
             {
                 var dialog = new MessageDialog("Please make sure the audio reader is fully plugged into the headset jack and the volume is set to the highest level.");
                 dialog.Title = "Connecting Card Reader";
@@ -280,11 +280,11 @@ namespace DrameLia
             MTConnectionType type = getConnectionType();
 
             string cmd = "";
-            if (type == MTConnectionType.MTConnectionType_Audio)
+            if (type == MTConnectionType.Headset)
             {
                 cmd = SCRA_DEVICE_COMMAND_STRING_AUDIO_DISCOVERY;
             }
-            else if (type == MTConnectionType.MTConnectionType_BLE )
+            else if (type == MTConnectionType.BLE )
             {
                 cmd = SCRA_DEVICE_COMMAND_STRING_BLE_GET_BATTERY_LEVEL;
             }

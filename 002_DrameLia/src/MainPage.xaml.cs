@@ -26,9 +26,12 @@ namespace DrameLia
 
         private List<MTDeviceInformation> m_deviceInfoList;        
 
+        public static MainPage Current;
+
         public MainPage()
         {            
             this.InitializeComponent();
+            Current = this;
 
             //This keeps the data in cache when navigation occurs between pages.
             this.NavigationCacheMode = NavigationCacheMode.Required;
@@ -272,6 +275,11 @@ namespace DrameLia
 		private void ClearButton_Click(object sender, RoutedEventArgs e)
         {
             ClearOutput();
+        }
+
+        private void SCRADemoButton_Click(object sender, RoutedEventArgs e)
+        {
+            Frame.Navigate(typeof(SCRADemo));
         }
     }
 }

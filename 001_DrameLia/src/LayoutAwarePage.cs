@@ -1,0 +1,11 @@
+using Windows.UI.Xaml.Controls;
+
+namespace DrameLia.Common
+{
+    /// <summary>
+    /// SCRADemo's base page.
+    /// </summary>
+    public class LayoutAwarePage : Page
+    {
+    }
+}
