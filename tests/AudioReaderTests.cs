@@ -25,10 +25,11 @@ public class AudioReaderTests : ReaderTest
         base.Dispose();
     }
 
-    // Plays the packet's audio into the reader as the sound card would, on the test's thread.
-    void receive(byte[] packet)
+    // Plays the packet's audio into the reader as the sound card would, on the test's thread; a
+    // speedup of 2 plays it at twice the stand-in reader's baud.
+    void receive(byte[] packet, int speedup = 1)
     {
-        short[] samples = AudioDevice.toSamples(packet);
+        short[] samples = AudioDevice.toSamples(packet).Where((sample, index) => index % speedup == 0).ToArray();
         byte[] pcm = new byte[samples.Length * 2];
         Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
         typeof(AudioReader).GetMethod("processRecordedData", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -71,6 +72,15 @@ public class AudioReaderTests : ReaderTest
     }
 
     [Fact]
+    public void PacketAtAnotherReaderBaudArrives()
+    {
+        m_reader.setConfigurationParams("READER_BAUD=14700");
+        m_reader.openDevice();
+        receive(AudioDevice.buildPacket(0x99, 0, new byte[] { 0x12, 0x34 }), 2);
+        expectEvents("start", "1234");
+    }
+
+    [Fact]
     public void PacketCutShortTimesOut()
     {
         m_reader.setConfigurationParams("INTRA_PACKET_TIMEOUT_MS=100");
@@ -93,13 +103,15 @@ public class AudioReaderConfigurationTests
     }
 
     [Theory]
-    [InlineData(32000, 4.352f, 2.176f, 18, 26, 15f)]
-    [InlineData(96000, 13.061f, 6.531f, 55, 77, 45.714f)]
-    public void DerivedFieldsFollowTheSampleRate(int sampleRateInHz, float samplesPerBit, float halfBitLimit, int lowerSync, int upperSync, float upper3Bit)
+    [InlineData(32000, 7350, 4.352f, 2.176f, 18, 26, 15f)]
+    [InlineData(96000, 7350, 13.061f, 6.531f, 55, 77, 45.714f)]
+    [InlineData(44100, 3675, 12f, 6f, 50, 70, 42f)]
+    public void DerivedFieldsFollowTheSampleRateAndBaud(int sampleRateInHz, int readerBaud, float samplesPerBit, float halfBitLimit, int lowerSync, int upperSync, float upper3Bit)
     {
         AudioReaderConfiguration config = AudioReaderConfiguration.getDefaultConfiguration();
         config.setInputSampleRateInHz(sampleRateInHz);
         config.setOutputSampleRateInHz(sampleRateInHz);
+        config.setConfigurationParams("READER_BAUD=" + readerBaud);
         Assert.Equal(samplesPerBit, config.getSamplesPerBit(), 3);
         Assert.Equal(samplesPerBit, config.getOutputSamplesPerBit(), 3);
         Assert.Equal(halfBitLimit, config.getHalfBitLimit(), 3);

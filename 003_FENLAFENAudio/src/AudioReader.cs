@@ -246,6 +246,11 @@ namespace FENLAFEN.Audio
             }
             catch (Exception)
             {
+                if (this.DeviceEventDataError != null)
+                {
+                    this.DeviceEventDataError(this, MTCardDataError.MTCardDataIncompletePacketError);
+                }
+                resetEverything();
             }
         }
 
@@ -391,7 +396,7 @@ namespace FENLAFEN.Audio
                                 bitPos <<= 1;
                                 count += 1;
 
-                                double secs = 6 * count;
+                                double secs = m_configuration.getSamplesPerBit() * count;
                                 sampleCount -= (int)(secs);
 
                             }
@@ -678,7 +683,7 @@ namespace FENLAFEN.Audio
             for (int i = 0; i < str.Length; i += 2)
             {
                 int highNibble = hexDigits.IndexOf(Char.ToUpperInvariant(str[i]));
-                int lowNibble = hexDigits.IndexOf(Char.ToUpperInvariant(str[i + 1]));
+                int lowNibble = i + 1 < str.Length ? hexDigits.IndexOf(Char.ToUpperInvariant(str[i + 1])) : -1;
                 if (highNibble == -1 || lowNibble == -1)
                 {
                     throw new ArgumentException("The string contains an invalid digit.", "s");

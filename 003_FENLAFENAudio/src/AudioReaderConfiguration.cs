@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace FENLAFEN.Audio
 {
@@ -224,6 +225,8 @@ namespace FENLAFEN.Audio
 		public void setReaderBaud(float readerBaud)
 		{
 			this.readerBaud = readerBaud;
+			AudioReaderConfiguration.setInputDerivedFields(this);
+			AudioReaderConfiguration.setOutputDerivedFields(this);
 		}
 
 		public int getWaveFormFrequency()
@@ -552,119 +555,119 @@ namespace FENLAFEN.Audio
 		{
 			string text = "";
 			string text2 = text;
-			string format = "readerBaud\t= %f\n";
+			string format = "readerBaud\t= {0}\n";
 			float num = this.readerBaud;
 			text = text2 + string.Format(format, num);
 			string text3 = text;
-			string format2 = "inputSampleRateInHz\t= %d\n";
+			string format2 = "inputSampleRateInHz\t= {0}\n";
 			int num2 = this.inputSampleRateInHz;
 			text = text3 + string.Format(format2, num2);
 			string text4 = text;
-			string format3 = "inputChannelConfig\t= %d\n";
+			string format3 = "inputChannelConfig\t= {0}\n";
 			int num3 = this.inputChannelConfig;
 			text = text4 + string.Format(format3, num3);
 			string text5 = text;
-			string format4 = "inputAudioFormat\t= %d\n";
+			string format4 = "inputAudioFormat\t= {0}\n";
 			int num4 = this.inputAudioFormat;
 			text = text5 + string.Format(format4, num4);
 			string text6 = text;
-			string format5 = "outputSampleRateInHz\t= %d\n";
+			string format5 = "outputSampleRateInHz\t= {0}\n";
 			int num5 = this.outputSampleRateInHz;
 			text = text6 + string.Format(format5, num5);
 			string text7 = text;
-			string format6 = "outputChannelConfig\t= %d\n";
+			string format6 = "outputChannelConfig\t= {0}\n";
 			int num6 = this.outputChannelConfig;
 			text = text7 + string.Format(format6, num6);
 			string text8 = text;
-			string format7 = "outputAudioFormat\t= %d\n";
+			string format7 = "outputAudioFormat\t= {0}\n";
 			int num7 = this.outputAudioFormat;
 			text = text8 + string.Format(format7, num7);
 			string text9 = text;
-			string format8 = "samplePerBit\t= %d\n";
+			string format8 = "samplePerBit\t= {0}\n";
 			float num8 = this.samplesPerBit;
 			text = text9 + string.Format(format8, num8);
 			string text10 = text;
-			string format9 = "halfBitLimit\t= %d\n";
+			string format9 = "halfBitLimit\t= {0}\n";
 			float num9 = this.halfBitLimit;
 			text = text10 + string.Format(format9, num9);
 			string text11 = text;
-			string format10 = "upper3BitLimit\t= %d\n";
+			string format10 = "upper3BitLimit\t= {0}\n";
 			float num10 = this.upper3BitLimit;
 			text = text11 + string.Format(format10, num10);
 			string text12 = text;
-			string format11 = "lower3BitLimit\t= %d\n";
+			string format11 = "lower3BitLimit\t= {0}\n";
 			float num11 = this.lower3BitLimit;
 			text = text12 + string.Format(format11, num11);
 			string text13 = text;
-			string format12 = "upperSyncSampleLimit\t= %d\n";
+			string format12 = "upperSyncSampleLimit\t= {0}\n";
 			int num12 = this.upperSyncSampleLimit;
 			text = text13 + string.Format(format12, num12);
 			string text14 = text;
-			string format13 = "lowerSyncSampleLimit\t= %d\n";
+			string format13 = "lowerSyncSampleLimit\t= {0}\n";
 			int num13 = this.lowerSyncSampleLimit;
 			text = text14 + string.Format(format13, num13);
 			string text15 = text;
-			string format14 = "maxBitPosition\t= %d\n";
+			string format14 = "maxBitPosition\t= {0}\n";
 			int num14 = this.maxBitPosition;
 			text = text15 + string.Format(format14, num14);
 			string text16 = text;
-			string format15 = "highComparatorThreshold\t= %d\n";
+			string format15 = "highComparatorThreshold\t= {0}\n";
 			short num15 = this.highComparatorThreshold;
 			text = text16 + string.Format(format15, num15);
 			string text17 = text;
-			string format16 = "lowComparatorThreshold\t= %d\n";
+			string format16 = "lowComparatorThreshold\t= {0}\n";
 			short num16 = this.lowComparatorThreshold;
 			text = text17 + string.Format(format16, num16);
 			string text18 = text;
-			string format17 = "highSample\t= %d\n";
+			string format17 = "highSample\t= {0}\n";
 			short num17 = this.highSample;
 			text = text18 + string.Format(format17, num17);
 			string text19 = text;
-			string format18 = "lowSample\t= %d\n";
+			string format18 = "lowSample\t= {0}\n";
 			short num18 = this.lowSample;
 			text = text19 + string.Format(format18, num18);
 			string text20 = text;
-			string format19 = "logicHigh\t= %d\n";
+			string format19 = "logicHigh\t= {0}\n";
 			short num19 = this.logicHigh;
 			text = text20 + string.Format(format19, num19);
 			string text21 = text;
-			string format20 = "logicLow\t= %d\n";
+			string format20 = "logicLow\t= {0}\n";
 			short num20 = this.logicLow;
 			text = text21 + string.Format(format20, num20);
 			string text22 = text;
-			string format21 = "logicInverted\t= %b\n";
+			string format21 = "logicInverted\t= {0}\n";
 			bool flag = this.logicInverted;
 			text = text22 + string.Format(format21, flag);
 			string text23 = text;
-			string format22 = "intraPacketTimeoutInMs\t= %d\n";
+			string format22 = "intraPacketTimeoutInMs\t= {0}\n";
 			int num21 = this.intraPacketTimeoutInMs;
 			text = text23 + string.Format(format22, num21);
 			string text24 = text;
-			string format23 = "interPacketTimeoutInMs\t= %d\n";
+			string format23 = "interPacketTimeoutInMs\t= {0}\n";
 			int num22 = this.interPacketTimeoutInMs;
 			text = text24 + string.Format(format23, num22);
 			string text25 = text;
-			string format24 = "interTransactionTimeoutInMs\t= %d\n";
+			string format24 = "interTransactionTimeoutInMs\t= {0}\n";
 			int num23 = this.interTransactionTimeoutInMs;
 			text = text25 + string.Format(format24, num23);
 			string text26 = text;
-			string format25 = "commandOutputLogic\t= %d\n";
+			string format25 = "commandOutputLogic\t= {0}\n";
 			AudioReaderConfiguration.COMMAND_OUTPUT_LOGIC cOMMAND_OUTPUT_LOGIC = this.commandOutputLogic;
 			text = text26 + string.Format(format25, cOMMAND_OUTPUT_LOGIC);
 			string text27 = text;
-			string format26 = "increasingOutputInMs\t= %d\n";
+			string format26 = "increasingOutputInMs\t= {0}\n";
 			int num24 = this.increasingOutputInMs;
 			text = text27 + string.Format(format26, num24);
 			string text28 = text;
-			string format27 = "boostUsingEqualizer\t= %b\n";
+			string format27 = "boostUsingEqualizer\t= {0}\n";
 			bool flag2 = this.boostUsingEqualizer;
 			text = text28 + string.Format(format27, flag2);
 			string text29 = text;
-			string format28 = "swapLeftRight\t= %b\n";
+			string format28 = "swapLeftRight\t= {0}\n";
 			bool flag3 = this.swapLeftRight;
 			text = text29 + string.Format(format28, flag3);
 			string text30 = text;
-			string format29 = "bothLeftRight\t= %b\n";
+			string format29 = "bothLeftRight\t= {0}\n";
 			bool flag4 = this.bothLeftRight;
 			return text30 + string.Format(format29, flag4);
 		}
@@ -717,7 +720,7 @@ namespace FENLAFEN.Audio
 				{
 					try
 					{
-						float num = (float)Convert.ToDouble(value);
+						float num = (float)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 						this.setHalfBitLimit(num);
 					}
 					catch (Exception)
@@ -794,7 +797,7 @@ namespace FENLAFEN.Audio
 				{
 					try
 					{
-						float num = (float)Convert.ToDouble(value);
+						float num = (float)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 						this.setLower3BitLimit(num);
 					}
 					catch (Exception)
@@ -838,7 +841,7 @@ namespace FENLAFEN.Audio
 				{
 					try
 					{
-						float num = (float)Convert.ToDouble(value);
+						float num = (float)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 						this.setSamplesPerBit(num);
 					}
 					catch (Exception)
@@ -849,7 +852,7 @@ namespace FENLAFEN.Audio
 				{
 					try
 					{
-						float num = (float)Convert.ToDouble(value);
+						float num = (float)Convert.ToDouble(value, CultureInfo.InvariantCulture);
 						this.setUpper3BitLimit(num);
 					}
 					catch (Exception)
