@@ -153,7 +153,10 @@ namespace DrameLia
 
         protected override void OnNavigatingFrom(NavigatingCancelEventArgs e)
         {
+            // each visit makes a new page, so this one lets go of the app and closes its reader
+            Application.Current.Suspending -= this.OnSuspending;
             ResetTheScenarioState();
+            this.disconnect();
         }
 
         #endregion
