@@ -65,7 +65,7 @@ namespace DrameLia
             m_SCRA.OnDeviceResponse += OnDeviceResponse;
         }
 
-        public MTConnectionState getConnecionState()
+        public MTConnectionState getConnectionState()
         {
             return m_connectionState;
         }
@@ -250,7 +250,7 @@ namespace DrameLia
         protected void OnDeviceConnectionStateChanged(object sender, MTConnectionState state)
         {
             // The cache is updated before subscribers run, so a handler that calls
-            // getConnecionState already sees the new state.
+            // getConnectionState already sees the new state.
             m_connectionState = state;
             if(ConnectionStateChanged != null)
             {

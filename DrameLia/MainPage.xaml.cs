@@ -20,7 +20,7 @@ namespace DrameLia
 {
     public sealed partial class MainPage : Page
     {
-        private DrameLiaShared m_shardDemo = null;
+        private DrameLiaShared m_sharedDemo = null;
         private static string SCRA_DEVICE_COMMAND_STRING_AUDIO_DISCOVERY = "C10206C20503840900";
         private static string SCRA_DEVICE_COMMAND_STRING_BLE_GET_BATTERY_LEVEL = "460401000005";
 
@@ -41,23 +41,23 @@ namespace DrameLia
 
             //Create an instance from the DrameLiaShared class..This class contains instances of
             //all device types and also subscribes to the device events.
-            m_shardDemo = new DrameLiaShared();
+            m_sharedDemo = new DrameLiaShared();
 
             //Display SDK version Info on application screen.
             sendToDisplay("[Version Info]");
-            sendToDisplay(m_shardDemo.getSDKInfo());
+            sendToDisplay(m_sharedDemo.getSDKInfo());
 
             //Subscribe to the connection state change events.
-            m_shardDemo.ConnectionStateChanged += new DrameLiaShared.ConnectionStateHandler(ConnectionStateChanged);
+            m_sharedDemo.ConnectionStateChanged += new DrameLiaShared.ConnectionStateHandler(ConnectionStateChanged);
 
             //Subscribe to the data state change events.
-            m_shardDemo.CardDataStateChanged += new DrameLiaShared.CardDataStateHandler(CardDataStateChanged);
+            m_sharedDemo.CardDataStateChanged += new DrameLiaShared.CardDataStateHandler(CardDataStateChanged);
 
             //Subscribe to the data received events.
-            m_shardDemo.CardDataReceived += new DrameLiaShared.CardDataHandler(CardDataReceived);
+            m_sharedDemo.CardDataReceived += new DrameLiaShared.CardDataHandler(CardDataReceived);
 
             //Subscribe to the device response events
-            m_shardDemo.DeviceResponseReceived += new DrameLiaShared.DeviceResponseHandler(DeviceResponseReceived);
+            m_sharedDemo.DeviceResponseReceived += new DrameLiaShared.DeviceResponseHandler(DeviceResponseReceived);
 
 
             //Set the initial state of the button controls.
@@ -156,7 +156,7 @@ namespace DrameLia
 
             sendToDisplay("[Card Data]");
 
-            sendToDisplay(m_shardDemo.getCardInfo());
+            sendToDisplay(m_sharedDemo.getCardInfo());
 
         }
 
@@ -228,7 +228,7 @@ namespace DrameLia
                 await dialog.ShowAsync();
             }
 
-            m_shardDemo.openSCRADevice(connectionType);
+            m_sharedDemo.openSCRADevice(connectionType);
         }
 
         private void DisconnectButton_Click(object sender, RoutedEventArgs e)
@@ -239,9 +239,9 @@ namespace DrameLia
         private void disconnect()
         {
             //Call the the closeSCRADevice() method to switch the application to a Ready- Not Connected state .
-            if (m_shardDemo != null)
+            if (m_sharedDemo != null)
             {
-                m_shardDemo.closeSCRADevice();
+                m_sharedDemo.closeSCRADevice();
             }
         }
 
@@ -269,7 +269,7 @@ namespace DrameLia
             sendToDisplay("[Sending Command]");
             sendToDisplay(commandToSend);
 
-            m_shardDemo.sendCommandToDevice(commandToSend);
+            m_sharedDemo.sendCommandToDevice(commandToSend);
         }
 
 		private void ClearButton_Click(object sender, RoutedEventArgs e)

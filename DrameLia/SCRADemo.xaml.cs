@@ -21,24 +21,24 @@ namespace DrameLia
         static string SCRA_DEVICE_COMMAND_STRING_BLE_GET_BATTERY_LEVEL = @"460401000005";
 
         MainPage rootPage;
-        DrameLiaShared m_shardDemo;
+        DrameLiaShared m_sharedDemo;
 
         public SCRADemo()
         {
             this.rootPage = MainPage.Current;
-            this.m_shardDemo = null;
+            this.m_sharedDemo = null;
 
             this.InitializeComponent();
             Application.Current.Suspending += new SuspendingEventHandler(this.OnSuspending);
 
-            m_shardDemo = new DrameLiaShared();
+            m_sharedDemo = new DrameLiaShared();
             sendToDisplay(@"[Version Info]");
-            sendToDisplay(m_shardDemo.getSDKInfo());
+            sendToDisplay(m_sharedDemo.getSDKInfo());
 
-            m_shardDemo.ConnectionStateChanged += ConnectionStateChanged;
-            m_shardDemo.CardDataStateChanged += CardDataStateChanged;
-            m_shardDemo.CardDataReceived += CardDataReceived;
-            m_shardDemo.DeviceResponseReceived += DeviceResponseReceived;
+            m_sharedDemo.ConnectionStateChanged += ConnectionStateChanged;
+            m_sharedDemo.CardDataStateChanged += CardDataStateChanged;
+            m_sharedDemo.CardDataReceived += CardDataReceived;
+            m_sharedDemo.DeviceResponseReceived += DeviceResponseReceived;
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace DrameLia
 
             sendToDisplay(@"[Card Data]");
 
-            sendToDisplay(m_shardDemo.getCardInfo());       
+            sendToDisplay(m_sharedDemo.getCardInfo());       
         }
 
         private void DeviceResponseReceived(object sender, String data)
@@ -270,7 +270,7 @@ namespace DrameLia
         {
             MTConnectionType type = getConnectionType();
             // Open the device with the selected connection type
-            m_shardDemo.openSCRADevice(type);
+            m_sharedDemo.openSCRADevice(type);
         }
 
         private void DisconnectButton_Click(Object sender, RoutedEventArgs e)
@@ -295,7 +295,7 @@ namespace DrameLia
             sendToDisplay(@"[Send Command]");
             sendToDisplay(cmd);
 
-            m_shardDemo.sendCommandToDevice(cmd);
+            m_sharedDemo.sendCommandToDevice(cmd);
         }
 
         private void ClearButton_Click(Object sender, RoutedEventArgs e)
@@ -315,14 +315,14 @@ namespace DrameLia
             SendCommandButton.IsEnabled = false;
 
             // close all open session
-            m_shardDemo.closeSCRADevice();
+            m_sharedDemo.closeSCRADevice();
         }
 
         private void scanDevices(MTConnectionType connectionType)
         {
-            if (m_shardDemo != null)
+            if (m_sharedDemo != null)
             {
-                m_shardDemo.requestDeviceList(connectionType);
+                m_sharedDemo.requestDeviceList(connectionType);
             }
         }
     }

@@ -38,7 +38,7 @@ public class DrameLiaSharedTests : ReaderTest
     public void Connect()
     {
         connect();
-        Assert.Equal(MTConnectionState.Connected, m_shared.getConnecionState());
+        Assert.Equal(MTConnectionState.Connected, m_shared.getConnectionState());
         m_shared.openSCRADevice(MTConnectionType.Headset);
         expectNoEvent();
     }
@@ -50,7 +50,7 @@ public class DrameLiaSharedTests : ReaderTest
         connect();
         m_shared.closeSCRADevice();
         expectEvents("Disconnecting", "Disconnected");
-        Assert.Equal(MTConnectionState.Disconnected, m_shared.getConnecionState());
+        Assert.Equal(MTConnectionState.Disconnected, m_shared.getConnectionState());
     }
 
     [Fact]
