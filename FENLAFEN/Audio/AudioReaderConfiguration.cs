@@ -159,8 +159,7 @@ namespace FENLAFEN.Audio
 			}
 			else
 			{
-				float num = (float)config.getOutputSampleRateInHz() / config.getReaderBaud();
-				config.setOutputSamplesPerBit(num);
+				config.setOutputSamplesPerBit(config.getOutputSampleRateInHz() / config.getReaderBaud());
 			}
 		}
 
@@ -206,15 +205,15 @@ namespace FENLAFEN.Audio
 				config.setUpper3BitLimit(10f);
 				return;
 			}
-			float num = (float)config.getInputSampleRateInHz() / config.getReaderBaud();
-			config.setSamplesPerBit(num);
+			float samplesPerBit = config.getInputSampleRateInHz() / config.getReaderBaud();
+			config.setSamplesPerBit(samplesPerBit);
 			config.setHalfBitLimit(config.getSamplesPerBit() / 2f);
-			float num2 = 5f * num;
-			float num3 = num2 * HALF_BYTE_MARGIN_PERCENTAGE;
-			config.setLowerSyncSampleLimit((int)(Math.Floor((double)num2) - Math.Floor((double)num3)));
-			config.setUpperSyncSampleLimit((int)(Math.Ceiling((double)num2) + Math.Ceiling((double)num3)));
-			config.setLower3BitLimit(num / 2f);
-			config.setUpper3BitLimit((float)(num * 3.5));
+			float syncSamples = 5f * samplesPerBit;
+			float syncMargin = syncSamples * HALF_BYTE_MARGIN_PERCENTAGE;
+			config.setLowerSyncSampleLimit((int)(Math.Floor(syncSamples) - Math.Floor(syncMargin)));
+			config.setUpperSyncSampleLimit((int)(Math.Ceiling(syncSamples) + Math.Ceiling(syncMargin)));
+			config.setLower3BitLimit(samplesPerBit / 2f);
+			config.setUpper3BitLimit((float)(samplesPerBit * 3.5));
 		}
 
 		public float getReaderBaud()
@@ -554,122 +553,35 @@ namespace FENLAFEN.Audio
 		public string toString()
 		{
 			string text = "";
-			string text2 = text;
-			string format = "readerBaud\t= {0}\n";
-			float num = this.readerBaud;
-			text = text2 + string.Format(format, num);
-			string text3 = text;
-			string format2 = "inputSampleRateInHz\t= {0}\n";
-			int num2 = this.inputSampleRateInHz;
-			text = text3 + string.Format(format2, num2);
-			string text4 = text;
-			string format3 = "inputChannelConfig\t= {0}\n";
-			int num3 = this.inputChannelConfig;
-			text = text4 + string.Format(format3, num3);
-			string text5 = text;
-			string format4 = "inputAudioFormat\t= {0}\n";
-			int num4 = this.inputAudioFormat;
-			text = text5 + string.Format(format4, num4);
-			string text6 = text;
-			string format5 = "outputSampleRateInHz\t= {0}\n";
-			int num5 = this.outputSampleRateInHz;
-			text = text6 + string.Format(format5, num5);
-			string text7 = text;
-			string format6 = "outputChannelConfig\t= {0}\n";
-			int num6 = this.outputChannelConfig;
-			text = text7 + string.Format(format6, num6);
-			string text8 = text;
-			string format7 = "outputAudioFormat\t= {0}\n";
-			int num7 = this.outputAudioFormat;
-			text = text8 + string.Format(format7, num7);
-			string text9 = text;
-			string format8 = "samplePerBit\t= {0}\n";
-			float num8 = this.samplesPerBit;
-			text = text9 + string.Format(format8, num8);
-			string text10 = text;
-			string format9 = "halfBitLimit\t= {0}\n";
-			float num9 = this.halfBitLimit;
-			text = text10 + string.Format(format9, num9);
-			string text11 = text;
-			string format10 = "upper3BitLimit\t= {0}\n";
-			float num10 = this.upper3BitLimit;
-			text = text11 + string.Format(format10, num10);
-			string text12 = text;
-			string format11 = "lower3BitLimit\t= {0}\n";
-			float num11 = this.lower3BitLimit;
-			text = text12 + string.Format(format11, num11);
-			string text13 = text;
-			string format12 = "upperSyncSampleLimit\t= {0}\n";
-			int num12 = this.upperSyncSampleLimit;
-			text = text13 + string.Format(format12, num12);
-			string text14 = text;
-			string format13 = "lowerSyncSampleLimit\t= {0}\n";
-			int num13 = this.lowerSyncSampleLimit;
-			text = text14 + string.Format(format13, num13);
-			string text15 = text;
-			string format14 = "maxBitPosition\t= {0}\n";
-			int num14 = this.maxBitPosition;
-			text = text15 + string.Format(format14, num14);
-			string text16 = text;
-			string format15 = "highComparatorThreshold\t= {0}\n";
-			short num15 = this.highComparatorThreshold;
-			text = text16 + string.Format(format15, num15);
-			string text17 = text;
-			string format16 = "lowComparatorThreshold\t= {0}\n";
-			short num16 = this.lowComparatorThreshold;
-			text = text17 + string.Format(format16, num16);
-			string text18 = text;
-			string format17 = "highSample\t= {0}\n";
-			short num17 = this.highSample;
-			text = text18 + string.Format(format17, num17);
-			string text19 = text;
-			string format18 = "lowSample\t= {0}\n";
-			short num18 = this.lowSample;
-			text = text19 + string.Format(format18, num18);
-			string text20 = text;
-			string format19 = "logicHigh\t= {0}\n";
-			short num19 = this.logicHigh;
-			text = text20 + string.Format(format19, num19);
-			string text21 = text;
-			string format20 = "logicLow\t= {0}\n";
-			short num20 = this.logicLow;
-			text = text21 + string.Format(format20, num20);
-			string text22 = text;
-			string format21 = "logicInverted\t= {0}\n";
-			bool flag = this.logicInverted;
-			text = text22 + string.Format(format21, flag);
-			string text23 = text;
-			string format22 = "intraPacketTimeoutInMs\t= {0}\n";
-			int num21 = this.intraPacketTimeoutInMs;
-			text = text23 + string.Format(format22, num21);
-			string text24 = text;
-			string format23 = "interPacketTimeoutInMs\t= {0}\n";
-			int num22 = this.interPacketTimeoutInMs;
-			text = text24 + string.Format(format23, num22);
-			string text25 = text;
-			string format24 = "interTransactionTimeoutInMs\t= {0}\n";
-			int num23 = this.interTransactionTimeoutInMs;
-			text = text25 + string.Format(format24, num23);
-			string text26 = text;
-			string format25 = "commandOutputLogic\t= {0}\n";
-			AudioReaderConfiguration.COMMAND_OUTPUT_LOGIC cOMMAND_OUTPUT_LOGIC = this.commandOutputLogic;
-			text = text26 + string.Format(format25, cOMMAND_OUTPUT_LOGIC);
-			string text27 = text;
-			string format26 = "increasingOutputInMs\t= {0}\n";
-			int num24 = this.increasingOutputInMs;
-			text = text27 + string.Format(format26, num24);
-			string text28 = text;
-			string format27 = "boostUsingEqualizer\t= {0}\n";
-			bool flag2 = this.boostUsingEqualizer;
-			text = text28 + string.Format(format27, flag2);
-			string text29 = text;
-			string format28 = "swapLeftRight\t= {0}\n";
-			bool flag3 = this.swapLeftRight;
-			text = text29 + string.Format(format28, flag3);
-			string text30 = text;
-			string format29 = "bothLeftRight\t= {0}\n";
-			bool flag4 = this.bothLeftRight;
-			return text30 + string.Format(format29, flag4);
+			text += string.Format("readerBaud\t= {0}\n", this.readerBaud);
+			text += string.Format("inputSampleRateInHz\t= {0}\n", this.inputSampleRateInHz);
+			text += string.Format("inputChannelConfig\t= {0}\n", this.inputChannelConfig);
+			text += string.Format("inputAudioFormat\t= {0}\n", this.inputAudioFormat);
+			text += string.Format("outputSampleRateInHz\t= {0}\n", this.outputSampleRateInHz);
+			text += string.Format("outputChannelConfig\t= {0}\n", this.outputChannelConfig);
+			text += string.Format("outputAudioFormat\t= {0}\n", this.outputAudioFormat);
+			text += string.Format("samplePerBit\t= {0}\n", this.samplesPerBit);
+			text += string.Format("halfBitLimit\t= {0}\n", this.halfBitLimit);
+			text += string.Format("upper3BitLimit\t= {0}\n", this.upper3BitLimit);
+			text += string.Format("lower3BitLimit\t= {0}\n", this.lower3BitLimit);
+			text += string.Format("upperSyncSampleLimit\t= {0}\n", this.upperSyncSampleLimit);
+			text += string.Format("lowerSyncSampleLimit\t= {0}\n", this.lowerSyncSampleLimit);
+			text += string.Format("maxBitPosition\t= {0}\n", this.maxBitPosition);
+			text += string.Format("highComparatorThreshold\t= {0}\n", this.highComparatorThreshold);
+			text += string.Format("lowComparatorThreshold\t= {0}\n", this.lowComparatorThreshold);
+			text += string.Format("highSample\t= {0}\n", this.highSample);
+			text += string.Format("lowSample\t= {0}\n", this.lowSample);
+			text += string.Format("logicHigh\t= {0}\n", this.logicHigh);
+			text += string.Format("logicLow\t= {0}\n", this.logicLow);
+			text += string.Format("logicInverted\t= {0}\n", this.logicInverted);
+			text += string.Format("intraPacketTimeoutInMs\t= {0}\n", this.intraPacketTimeoutInMs);
+			text += string.Format("interPacketTimeoutInMs\t= {0}\n", this.interPacketTimeoutInMs);
+			text += string.Format("interTransactionTimeoutInMs\t= {0}\n", this.interTransactionTimeoutInMs);
+			text += string.Format("commandOutputLogic\t= {0}\n", this.commandOutputLogic);
+			text += string.Format("increasingOutputInMs\t= {0}\n", this.increasingOutputInMs);
+			text += string.Format("boostUsingEqualizer\t= {0}\n", this.boostUsingEqualizer);
+			text += string.Format("swapLeftRight\t= {0}\n", this.swapLeftRight);
+			return text + string.Format("bothLeftRight\t= {0}\n", this.bothLeftRight);
 		}
 
 		public void setConfiguration(string name, string value)
@@ -831,7 +743,7 @@ namespace FENLAFEN.Audio
 					try
 					{
 						int num = Convert.ToInt32(value);
-						this.setReaderBaud((float)num);
+						this.setReaderBaud(num);
 					}
 					catch (Exception)
 					{
@@ -985,7 +897,7 @@ namespace FENLAFEN.Audio
 					try
 					{
 						short num = Convert.ToInt16(value);
-						this.setIncreasingOutputInMs((int)num);
+						this.setIncreasingOutputInMs(num);
 					}
 					catch (Exception)
 					{
@@ -1032,24 +944,16 @@ namespace FENLAFEN.Audio
 
 		public void setConfigurationParams(string configParams)
 		{
-			string[] array = new string[]
+			string[] pairs = configParams.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+			if (pairs.Length > 0)
 			{
-				","
-			};
-			string[] array2 = configParams.Split(array, StringSplitOptions.RemoveEmptyEntries);
-			if (array2.Length > 0)
-			{
-				string[] array3 = new string[]
+				for (int i = 0; i < pairs.Length; i++)
 				{
-					"="
-				};
-				for (int i = 0; i < array2.Length; i++)
-				{
-					string[] array4 = array2[i].Split(array3, StringSplitOptions.RemoveEmptyEntries);
-					if (array4.Length == 2)
+					string[] nameAndValue = pairs[i].Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+					if (nameAndValue.Length == 2)
 					{
-						string name = array4[0].ToUpper().Trim();
-						string value = array4[1].ToUpper().Trim();
+						string name = nameAndValue[0].ToUpper().Trim();
+						string value = nameAndValue[1].ToUpper().Trim();
 						this.setConfiguration(name, value);
 					}
 				}
@@ -1059,30 +963,13 @@ namespace FENLAFEN.Audio
 		public string getConfigurationParams()
 		{
 			string text = "";
-			string text2 = text;
-			text = text2 + "INPUT_SAMPLE_RATE_IN_HZ=" + this.getInputSampleRateInHz();
-			string text3 = text;
-			text = string.Concat(new object[]
-			{
-				text3,
-				",WAVE_FORM_FREQUENCY_IN_HZ=",
-				this.getWaveFormFrequency()
-			});
-			string text4 = text;
-			text = string.Concat(new object[]
-			{
-				text4,
-				",INCREASING_OUTPUT_IN_MS=",
-				this.getIncreasingOutputInMs()
-			});
-			string text5 = text;
-			text = text5 + ",BOOST_USING_EQUALIZER=" + (this.getBoostUsingEqualizer() ? "1" : "0");
-			string text6 = text;
-			text = text6 + ",SWAP_LEFT_RIGHT=" + (this.getSwapLeftRight() ? "1" : "0");
-			string text7 = text;
-			text = text7 + ",BOTH_LEFT_RIGHT=" + (this.getBothLeftRight() ? "1" : "0");
-			string text8 = text;
-			text = text8 + ",INPUT_WAVE_FORM=" + ((this.getWaveFormSignalType() == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE) ? "0" : "1");
+			text += "INPUT_SAMPLE_RATE_IN_HZ=" + this.getInputSampleRateInHz();
+			text += ",WAVE_FORM_FREQUENCY_IN_HZ=" + this.getWaveFormFrequency();
+			text += ",INCREASING_OUTPUT_IN_MS=" + this.getIncreasingOutputInMs();
+			text += ",BOOST_USING_EQUALIZER=" + (this.getBoostUsingEqualizer() ? "1" : "0");
+			text += ",SWAP_LEFT_RIGHT=" + (this.getSwapLeftRight() ? "1" : "0");
+			text += ",BOTH_LEFT_RIGHT=" + (this.getBothLeftRight() ? "1" : "0");
+			text += ",INPUT_WAVE_FORM=" + ((this.getWaveFormSignalType() == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE) ? "0" : "1");
 			if (this.getCommandOutputLogic() == AudioReaderConfiguration.COMMAND_OUTPUT_LOGIC.NON_INVERTED)
 			{
 				text += ",COMMAND_OUTPUT_LOGIC=0";
