@@ -1,6 +1,4 @@
-using FENLAFEN.Audio;
 using System;
-using FENLAFEN;
 using Windows.UI.Xaml;
 using Windows.Media.Capture;
 using MTDevice;
@@ -107,12 +105,11 @@ namespace FENLAFEN.Audio
             int waveformFrequency = m_configuration.getWaveFormFrequency();
             int samplesPerPeriod = playbackSampleRate / waveformFrequency;
             int halfPeriod = samplesPerPeriod / 2;
-            short highLevel = (short)-32768;
-            short lowLevel = (short)32767;
+            short highLevel = -32768;
+            short lowLevel = 32767;
 
             short inSample = highLevel;
             bool isHigh = true;
-            int count = 0;
 
             m_totalTime = 0;
 
@@ -123,14 +120,13 @@ namespace FENLAFEN.Audio
             {
                 if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE)
                 {
-                    double t = (double)m_totalTime / (double)playbackSampleRate;
-                    inSample = (short)(Math.Sin(2 * (double)Math.PI * (double)waveformFrequency * t) * lowLevel);
+                    double t = (double)m_totalTime / playbackSampleRate;
+                    inSample = (short)(Math.Sin(2 * Math.PI * waveformFrequency * t) * lowLevel);
                 }
                 else
                 {
                     if (m_totalTime % halfPeriod == 0)
                     {
-                        count = 0;
                         isHigh = !isHigh;
                         if (isHigh)
                             inSample = highLevel;
@@ -171,7 +167,6 @@ namespace FENLAFEN.Audio
 
                 }
                 m_totalTime += 1;
-                count += 1;
             }
         }
 
@@ -209,24 +204,17 @@ namespace FENLAFEN.Audio
 
         private void processRecordedData(byte[] dataBuffer, int bufferSize, int numChannels)
         {
-            int bytesRecorded = bufferSize;
-
-            if (bytesRecorded <= 0)
+            if (bufferSize <= 0)
             {
                 return;
             }
 
             try
             {
-                int shortArraySize = bytesRecorded / 2;
+                int shortArraySize = bufferSize / 2;
                 short[] sampleBuffer = new short[shortArraySize];
 
-                if (sampleBuffer == null || sampleBuffer.Length < shortArraySize)
-                {
-                    return;
-                }
-
-                Buffer.BlockCopy(dataBuffer, 0, sampleBuffer, 0, bytesRecorded);
+                Buffer.BlockCopy(dataBuffer, 0, sampleBuffer, 0, bufferSize);
 
                 for (int n = 0; n < shortArraySize; n += numChannels)
                 {
@@ -237,10 +225,9 @@ namespace FENLAFEN.Audio
 
                 if ((m_updateCount++ % 10) == 0)
                 {
-                    short sample = sampleBuffer[0];
                     if (this.DeviceEventDataSample != null)
                     {
-                        this.DeviceEventDataSample(this, sample);
+                        this.DeviceEventDataSample(this, sampleBuffer[0]);
                     }
                 }
             }
@@ -258,8 +245,8 @@ namespace FENLAFEN.Audio
         {
             short res;
 
-            short logicHigh = (short)m_configuration.getLogicHigh();
-            short logicLow = (short)m_configuration.getLogicLow();
+            short logicHigh = m_configuration.getLogicHigh();
+            short logicLow = m_configuration.getLogicLow();
             bool isInverted = m_configuration.isLogicInverted();
 
             if (audioSample > m_configuration.getHighComparatorThreshold())
@@ -396,8 +383,7 @@ namespace FENLAFEN.Audio
                                 bitPos <<= 1;
                                 count += 1;
 
-                                double secs = m_configuration.getSamplesPerBit() * count;
-                                sampleCount -= (int)(secs);
+                                sampleCount -= (int)(m_configuration.getSamplesPerBit() * count);
 
                             }
                             while (sampleCount > m_configuration.getHalfBitLimit());
@@ -446,7 +432,7 @@ namespace FENLAFEN.Audio
         private static byte decodeManchesterByte(byte b)
         {
             byte ret = 0;
-            byte mask = 0x01;
+            byte mask;
             byte code;
             for (mask = 0x01; mask <= 0x08; mask <<= 1)
             {
@@ -466,8 +452,8 @@ namespace FENLAFEN.Audio
 
         private void processBytes(byte rawByte)
         {
-            byte tmpByte = decodeManchesterByte(rawByte);
-            if (tmpByte == 0xFF)
+            byte nibble = decodeManchesterByte(rawByte);
+            if (nibble == 0xFF)
             {
                 reset_L0();
                 return;
@@ -504,7 +490,7 @@ namespace FENLAFEN.Audio
                                     firstPacketReceivedAcknowledged = true;
                                     return;
                                 }
-                                else if (m_configuration.getTransmissionAlertMode() == (AudioReaderConfiguration.TRANSMISSION_ALERT_MODE.FIRST_CALIBRATION_BYTE))
+                                else if (m_configuration.getTransmissionAlertMode() == AudioReaderConfiguration.TRANSMISSION_ALERT_MODE.FIRST_CALIBRATION_BYTE)
                                 {
                                     firstPacketReceivedAcknowledged = true;
                                     return;
@@ -538,7 +524,7 @@ namespace FENLAFEN.Audio
                     break;
 
                 case PACKET_STATES.PACKET_NUM:
-                    currentPacketNum = tmpByte;
+                    currentPacketNum = nibble;
                     if (currentPacketNum != expectedPacketNum)
                     {
                         if (this.DeviceEventDataError != null)
@@ -557,12 +543,12 @@ namespace FENLAFEN.Audio
                     return;
 
                 case PACKET_STATES.PACKET_LENGTH_A:
-                    packetLength = tmpByte;
+                    packetLength = nibble;
                     packetState = PACKET_STATES.PACKET_LENGTH_B;
                     return;
 
                 case PACKET_STATES.PACKET_LENGTH_B:
-                    packetLength += 16 * tmpByte;
+                    packetLength += 16 * nibble;
                     calcChecksum -= (byte)packetLength;
                     if (packetLength < 1)
                     {
@@ -580,12 +566,12 @@ namespace FENLAFEN.Audio
                         return;
                     }
                 case PACKET_STATES.MSG_LSB:
-                    rxData[rxDataIndex] = tmpByte;
+                    rxData[rxDataIndex] = nibble;
                     packetState = PACKET_STATES.MSG_MSB;
                     return;
 
                 case PACKET_STATES.MSG_MSB:
-                    rxData[rxDataIndex] += (byte)((byte)tmpByte * 16);
+                    rxData[rxDataIndex] += (byte)(nibble * 16);
                     calcChecksum -= rxData[rxDataIndex];
                     packetBytesSoFar += 1;
                     rxDataIndex += 1;
@@ -601,12 +587,12 @@ namespace FENLAFEN.Audio
                     }
 
                 case PACKET_STATES.CHECKSUM_LSB:
-                    rcvdChecksum = tmpByte;
+                    rcvdChecksum = nibble;
                     packetState = PACKET_STATES.CHECKSUM_MSB;
                     return;
 
                 case PACKET_STATES.CHECKSUM_MSB:
-                    this.rcvdChecksum += (byte)(tmpByte * 16);
+                    this.rcvdChecksum += (byte)(nibble * 16);
                     mReceivedWholePacket = true;
                     if (intraPacketTimeoutStarted)
                     {
@@ -650,13 +636,6 @@ namespace FENLAFEN.Audio
 
             if (lastPacketReceived)
             {
-                String str = "";
-
-                for (int i = 0; i < rxDataIndex; ++i)
-                {
-                    str += String.Format("{0:X2}", rxData[i]);
-                }
-
                 byte[] dataBuffer = new byte[rxDataIndex];
                 Array.Copy(rxData, dataBuffer, rxDataIndex);
 
@@ -808,7 +787,7 @@ namespace FENLAFEN.Audio
             short val = 0;
 
             int numBits = 10;
-            float minSamplesPerBit = (float)m_configuration.getOutputSamplesPerBit();
+            float minSamplesPerBit = m_configuration.getOutputSamplesPerBit();
             int minByteSampleLen = (int)(msgLen * numBits * minSamplesPerBit);
             m_commandBufferSize = minByteSampleLen * 2;
             m_commandBuffer = new short[m_commandBufferSize];
@@ -932,11 +911,11 @@ namespace FENLAFEN.Audio
             }
             for (; i < headerLength; i++)
             {
-                message[i] = (byte)0xF0;
+                message[i] = 0xF0;
             }
-            message[6] = syncId;
+            message[headerLength] = syncId;
 
-            message[7] = MANCHESTER_BYTE[pNum & 0x0F];
+            message[headerLength + syncIdLen] = MANCHESTER_BYTE[pNum & 0x0F];
 
             buildMessageDataLength(message, headerLength + syncIdLen + packetNumberLen + 0, headerLength + syncIdLen + packetNumberLen + 1, (byte)(dataLength + 0x01));
 
@@ -950,8 +929,8 @@ namespace FENLAFEN.Audio
                         data,
                         dataLength);
 
-            message[headerLength + syncIdLen + packetNumberLen + dataLengthLen + (dataLength * 2) + dataChecksumLen] = (byte)0xF0;
-            message[headerLength + syncIdLen + packetNumberLen + dataLengthLen + (dataLength * 2) + dataChecksumLen + 1] = (byte)0xF0;
+            message[headerLength + syncIdLen + packetNumberLen + dataLengthLen + (dataLength * 2) + dataChecksumLen] = 0xF0;
+            message[headerLength + syncIdLen + packetNumberLen + dataLengthLen + (dataLength * 2) + dataChecksumLen + 1] = 0xF0;
         }
 
         private static void buildMessageDataLength(byte[] message, int indexLo, int indexHi, byte len)
@@ -1050,10 +1029,9 @@ namespace FENLAFEN.Audio
 
         private void OnAudioBufferCaptured(AudioBufferCapturedEventArgs e)
         {
-            int bytesRecorded = e.BytesRecorded;
-            if (bytesRecorded > 0)
+            if (e.BytesRecorded > 0)
             {
-                processRecordedData(e.Buffer, bytesRecorded, e.NumberOfChannels);
+                processRecordedData(e.Buffer, e.BytesRecorded, e.NumberOfChannels);
             }
         }
 
