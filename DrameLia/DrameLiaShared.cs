@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using MTPCL;
 using FENLAFEN;
 
@@ -72,8 +71,7 @@ namespace DrameLia
 
         public string getSDKInfo()
         {
-            string info = "SDK Version: " + m_SCRA.getSDKVersion();
-            return info;
+            return "SDK Version: " + m_SCRA.getSDKVersion();
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ namespace DrameLia
     using Windows.UI.Xaml.Controls;
     using Windows.UI.Xaml.Navigation;
     using Windows.UI.Popups;
-    using DrameLia;
 
     using FENLAFEN;
 
@@ -220,8 +219,7 @@ namespace DrameLia
 
         private MTConnectionType getConnectionType()
         {
-            MTConnectionType type = MTConnectionType.Headset;
-            return type;
+            return MTConnectionType.Headset;
         }
         private void ConnectButton_Click(Object sender, RoutedEventArgs e)
         {
