@@ -1,6 +1,5 @@
 // Stand-in for Windows.UI.Xaml.DispatcherTimer, which only the Windows runtime has: the members that
-// AudioReader uses, over a System.Threading.Timer that ticks on a thread-pool thread. The empty
-// Windows.Media.Capture namespace below stands in for the one that AudioReader names in a using.
+// AudioReader uses, over a System.Threading.Timer that ticks on a thread-pool thread.
 using System;
 using System.Threading;
 
@@ -35,8 +34,4 @@ namespace Windows.UI.Xaml
             m_timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
     }
-}
-
-namespace Windows.Media.Capture
-{
 }

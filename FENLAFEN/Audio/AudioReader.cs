@@ -1,6 +1,5 @@
 using System;
 using Windows.UI.Xaml;
-using Windows.Media.Capture;
 using MTDevice;
 
 namespace FENLAFEN.Audio
